@@ -140,10 +140,10 @@ namespace Celeste.Mod.Linja {
             Recording[index] |= (byte) ((Math.Abs(allowance.X) > 1f ? 0 : (int) allowance.X + 2) << 6);
             Recording[index] |= (byte) ((Math.Abs(allowance.Y) > 1f ? 0 : (int) allowance.Y + 2) << 4);
             if (Math.Abs(allowance.X) > 1f) {
-                Recording.Add((byte) allowance.X);
+                Recording.Add((byte) (sbyte) allowance.X);
             }
             if (Math.Abs(allowance.Y) > 1f) {
-                Recording.Add((byte) allowance.Y);
+                Recording.Add((byte) (sbyte) allowance.Y);
             }
             lastPosition = player.Position;
             lastSpeed = diff;
@@ -163,12 +163,12 @@ namespace Celeste.Mod.Linja {
                 }
                 if (state == 1 || state == 2) {
                     Vector2 diffInt = (hook.Position - player.Position - Hook.Offset);
-                    Recording.Add((byte) diffInt.X);
-                    Recording.Add((byte) diffInt.Y);
+                    Recording.Add((byte) (sbyte) diffInt.X);
+                    Recording.Add((byte) (sbyte) diffInt.Y);
                 }
                 if (state == 1) {
-                    Recording.Add((byte) (hook.Speed.X / 16));
-                    Recording.Add((byte) (hook.Speed.Y / 16));
+                    Recording.Add((byte) (sbyte) (hook.Speed.X / 16));
+                    Recording.Add((byte) (sbyte) (hook.Speed.Y / 16));
                 }
                 lastHookState = state;
             }
@@ -210,6 +210,70 @@ namespace Celeste.Mod.Linja {
                 Recording.Add((byte) ((scale.X + 2f) * 64));
                 Recording.Add((byte) ((scale.Y + 2f) * 64));
                 lastScale = scale;
+            }
+        }
+
+        /// <summary>
+        /// Reads one frame of Replay from index i, the inverse of RecordFrame; past its end it does
+        /// nothing. Between changes the hook moves as the real hook does in that state.
+        /// </summary>
+        public void PlayFrame() {
+            if (Replay == null || i >= Replay.Length) {
+                return;
+            }
+            byte header = Replay[i++];
+            int codeX = header >> 6, codeY = (header >> 4) & 0b11;
+            speed.X += codeX == 0 ? (sbyte) Replay[i++] : codeX - 2;
+            speed.Y += codeY == 0 ? (sbyte) Replay[i++] : codeY - 2;
+            Position += speed;
+
+            if ((header & 0b1000) != 0) {
+                hookState = Replay[i++];
+                if (hookState == 2) {
+                    hookDir = directions[Replay[i++]];
+                } else if (hookState < 4) {
+                    hookDir = Vector2.Zero;
+                }
+                if (hookState == 1 || hookState == 2) {
+                    hookPos = hookEnd + new Vector2((sbyte) Replay[i++], (sbyte) Replay[i++]);
+                    hookLength = (hookPos - hookEnd).Length();
+                }
+                if (hookState == 1) {
+                    hookSpeed = new Vector2((sbyte) Replay[i++], (sbyte) Replay[i++]) * 16;
+                }
+            }
+            if (hookState == 1 && (header & 0b1000) == 0) {
+                hookPos += hookSpeed * Engine.DeltaTime;
+                hookLength = (hookPos - hookEnd).Length();
+            } else if (hookState == 4 || hookState == 5) {
+                hookLength -= (hookState == 5 ? 330 : 220) * Engine.DeltaTime;
+            } else if (hookState == 3) {
+                hookLength = Calc.Approach(hookLength, 0, 480 * Engine.DeltaTime);
+                hookPos = Calc.Approach(hookPos, hookEnd, Math.Max((hookPos - hookEnd).Length() - hookLength, 0));
+                if (hookPos == hookEnd) {
+                    hookState = 0;
+                }
+            }
+
+            if ((header & 0b100) != 0) {
+                int hair = Replay[i++];
+                Hair.Color = hairColors[hair & 0xF];
+                Sprite.HairCount = hair >> 4;
+            }
+
+            if ((header & 0b10) != 0) {
+                int animation = Replay[i++];
+                if (animation < 128) {
+                    Sprite.Play(animations[animation]);
+                } else {
+                    Sprite.Play(new string(Replay.Skip(i).Take(animation - 128).Select(c => (char) c).ToArray()));
+                    i += animation - 128;
+                }
+            }
+
+            if ((header & 0b1) != 0) {
+                Sprite.Scale = new Vector2(Replay[i++], Replay[i++]) / 64f - new Vector2(2f, 2f);
+                Hair.Facing = (Facings) Math.Sign(Sprite.Scale.X);
             }
         }
 

@@ -515,6 +515,19 @@ public partial class Hook : Actor {
 	}
 
 
+	// On.Celeste.Player.UpdateSprite
+	// while hooked, the sprite is chosen as in the normal state; the raw state write skips begin/end.
+	private static void OnUpdateSprite(On.Celeste.Player.orig_UpdateSprite orig, Player player) {
+		if(player.StateMachine.State != StHooked) {
+			orig(player);
+			return;
+		}
+		player.StateMachine.state = Player.StNormal;
+		orig(player);
+		player.StateMachine.state = StHooked;
+	}
+
+
 	/// <summary>
 	/// Lets core blocks react to a player whose hook is fixed on them.
 	/// </summary>

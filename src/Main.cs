@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using Monocle;
-using MonoMod.RuntimeDetour;
-using MonoMod.Cil;
-using Mono.Cecil.Cil;
 using Microsoft.Xna.Framework;
-using VortexHelper.Entities;
 using Celeste.Mod.Entities;
 
 
@@ -15,6 +11,9 @@ namespace Celeste.Mod.Linja
 	public enum QuickRestartModes
 	{
 		Off,
+		/// <summary>
+		/// Applies quick restart only in timed rooms.
+		/// </summary>
 		TimedRoomsOnly,
 		On,
 	}
@@ -24,7 +23,7 @@ namespace Celeste.Mod.Linja
 		Off,
 		CurrentMedal,
 		NextMedal,
-		PB,
+		PB, // Refers to the player's personal best run
 		Author,
 	}
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Monocle;
-using Mono.Cecil.Cil;
-using MonoMod.Cil;
 using Celeste.Mod.Entities;
 
 namespace Celeste.Mod.Linja
@@ -37,7 +35,7 @@ namespace Celeste.Mod.Linja
 		}
 
 
-		private static void OnPlayer(On.Celeste.Refill.orig_OnPlayer orig, Celeste.Refill refill, Celeste.Player player)
+		private static void OnPlayer(On.Celeste.Refill.orig_OnPlayer orig, Refill refill, Player player)
 		{
 			if (refill is SandRefill)
 			{
@@ -51,14 +49,14 @@ namespace Celeste.Mod.Linja
 			orig(refill, player);
 		}
 
-		private static void OnDashBegin(On.Celeste.Player.orig_DashBegin orig, Celeste.Player player)
+		private static void OnDashBegin(On.Celeste.Player.orig_DashBegin orig, Player player)
 		{
 			// The original dash start runs first, and the block then spawns at the player's
 			// position as the dash begins.
 			orig(player);
 			
 			if (map == null) {
-				map = new Dictionary<Celeste.Player, SandRefill>();
+				map = new Dictionary<Player, SandRefill>();
 			}
 			if (map.ContainsKey(player)) {
 				SandRefill refill = map[player];

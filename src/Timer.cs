@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Monocle;
-using Mono.Cecil.Cil;
-using MonoMod.Cil;
 using Celeste.Mod.Entities;
 using System.Linq;
 

@@ -103,29 +103,31 @@ namespace Celeste
 	[CustomEntity("starJumpBlock")]
 	public class StarJumpBlock(EntityData data, Vector2 offset) : Solid(data, offset);
 
-	[CustomEntity("floatySpaceBlock")]
-	public class FloatySpaceBlock(EntityData data, Vector2 offset) : Solid(data, offset)
+	// A block of tiles sounds as its tile type does.
+	public class TiledSolid : Solid
 	{
-		public char tileType = data.Char("tiletype", '3');
+		public char tileType;
+
+		public TiledSolid(Vector2 position, int width, int height, char tile) : base(position, width, height, true)
+		{
+			tileType = tile;
+			SurfaceSoundIndex = (Engine.Scene as Level)?.Session.MapData.SurfaceIndex.GetValueOrDefault(tile) ?? 0;
+		}
+
+		public TiledSolid(EntityData data, Vector2 offset) : this(data.Position + offset, data.Width, data.Height, data.Char("tiletype", '3')) { }
 	}
+
+	[CustomEntity("floatySpaceBlock")]
+	public class FloatySpaceBlock(EntityData data, Vector2 offset) : TiledSolid(data, offset);
 
 	[CustomEntity("crumbleWallOnRumble")]
-	public class CrumbleWallOnRumble(EntityData data, Vector2 offset) : Solid(data, offset)
-	{
-		public char tileType = data.Char("tiletype", 'm');
-	}
+	public class CrumbleWallOnRumble(EntityData data, Vector2 offset) : TiledSolid(data, offset);
 
 	[CustomEntity("exitBlock")]
-	public class ExitBlock(EntityData data, Vector2 offset) : Solid(data, offset)
-	{
-		public char tileType = data.Char("tiletype", '3');
-	}
+	public class ExitBlock(EntityData data, Vector2 offset) : TiledSolid(data, offset);
 
 	[CustomEntity("dashBlock")]
-	public class DashBlock(EntityData data, Vector2 offset) : Solid(data, offset)
-	{
-		public char tileType = data.Char("tiletype", '3');
-	}
+	public class DashBlock(EntityData data, Vector2 offset) : TiledSolid(data, offset);
 
 	[CustomEntity("finalBossMovingBlock")]
 	public class FinalBossMovingBlock(EntityData data, Vector2 offset) : Solid(data, offset)
@@ -193,15 +195,14 @@ namespace Celeste
 
 	// Falls once ridden or climbed, until it lands on a solid.
 	[CustomEntity("fallingBlock")]
-	public class FallingBlock : Solid
+	public class FallingBlock : TiledSolid
 	{
-		public char TileType;
 		public TileGrid highlight;
+		public char TileType => tileType;
 		public bool Falling;
 		private float speed;
 
-		public FallingBlock(Vector2 position, char tile, int width, int height, bool finalBoss, bool behind, bool climbFall) : base(position, width, height, false) =>
-			TileType = tile;
+		public FallingBlock(Vector2 position, char tile, int width, int height, bool finalBoss, bool behind, bool climbFall) : base(position, width, height, tile) { }
 
 		public FallingBlock(EntityData data, Vector2 offset) : this(data.Position + offset, data.Char("tiletype", '3'), data.Width, data.Height, false, false, true) { }
 

@@ -1,5 +1,6 @@
 using Celeste;
 using Celeste.Mod.Linja;
+using Microsoft.Xna.Framework;
 using Monocle;
 using Xunit;
 
@@ -87,6 +88,15 @@ public abstract class Run : IDisposable
 	protected static void Frames(int n, params string[] held)
 	{
 		for (int i = 0; i < n; i++) Host.Frame(held);
+	}
+
+	// Stands the player at x facing right, then shoots the hook holding grab and the buttons.
+	protected static void ShootFrom(float x, int frames, params string[] held)
+	{
+		Frames(40);
+		Player.Position = new Vector2(x, 104);
+		Player.Facing = Facings.Right;
+		Frames(frames, [.. held, "grab"]);
 	}
 
 	protected static Level Level => Host.Level;

@@ -38,14 +38,6 @@ public class HookTests : Run
 		Assert.Equal(Player.StClimb, Player.StateMachine.State);
 	}
 
-	private static void ShootFrom(float x, int frames, params string[] held)
-	{
-		Frames(40);
-		Player.Position = new Vector2(x, 104);
-		Player.Facing = Facings.Right;
-		Frames(frames, [.. held, "grab"]);
-	}
-
 	[Fact]
 	public void TheHookFliesHoldsAndComesBack()
 	{

@@ -77,6 +77,7 @@ public static class Host
 		return $"frame {frame} room {Level.Session.Level}" +
 			(p == null ? " | no player" : $" | player ({p.X},{p.Y}) speed ({p.Speed.X:0},{p.Speed.Y:0}) state {p.StateMachine.State} dashes {p.Dashes}") +
 			(hook == null ? "" : $" | hook {hook.State} ({hook.X},{hook.Y}) length {hook.Length:0.#}") +
+			(Level.Tracker.GetEntity<Ghost>() is { Visible: true } ghost ? $" | ghost ({ghost.X},{ghost.Y})" : "") +
 			$" | grapple {(s.EnableGrapple ? "on" : "off")} mask 0x{s.NonGrapSurfaces:X} extra jump {(s.ExtraJump ? "on" : "off")}" +
 			$" | hud {string.Join(" / ", PixelFont.Rows)}" +
 			string.Concat(added.Select(name => " +" + name).Concat(removed.Select(name => " -" + name)));

@@ -153,8 +153,10 @@ public class MapData
 		MapData map = new() { SID = Path.GetFileNameWithoutExtension(path) };
 		LevelData room = null;
 		bool rows = false;
+		int number = 0;
 		foreach (string line in File.ReadLines(path).Select(l => l.Trim()))
 		{
+			number++;
 			if (rows && line != "") room.Tiles.Add(line);
 			rows = rows && line != "";
 			if (rows || line == "" || line.StartsWith('#')) continue;
@@ -164,7 +166,7 @@ public class MapData
 				case "tile": map.SurfaceIndex[words[1][0]] = int.Parse(words[2]); break;
 				case "dialog": Dialog.Entries[words[1]] = string.Join(' ', words.Skip(2)); break;
 				case "room": map.Levels.Add(room = new LevelData { Name = words[1] }); rows = true; break;
-				default: room.Entities.Add(new EntityData(words, room)); break;
+				default: room.Entities.Add(new EntityData(words, room, number)); break;
 			}
 		}
 		return map;
@@ -186,9 +188,10 @@ public class EntityData
 	public LevelData Level;
 	public readonly Dictionary<string, string> Values = [];
 
-	public EntityData(string[] words, LevelData level)
+	// Its ID is its line number in the map file.
+	public EntityData(string[] words, LevelData level, int id)
 	{
-		(Name, Level, ID) = (words[0], level, level.Entities.Count);
+		(Name, Level, ID) = (words[0], level, id);
 		Position = new Vector2(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture));
 		foreach (string[] pair in words.Skip(3).Select(w => w.Split('=', 2))) Values[pair[0]] = pair[1];
 		(Width, Height) = (Int("width"), Int("height"));
@@ -273,7 +276,7 @@ public class SpeedrunTimerDisplay : Entity
 	public void orig_Render()
 	{
 		if (Settings.Instance.SpeedrunClock != SpeedrunType.Off)
-			PixelFont.Keep(TimeSpan.FromTicks(SceneAs<Level>().Session.Time).ToString(@"m\:ss\.fff"), 32);
+			PixelFont.Row(TimeSpan.FromTicks(SceneAs<Level>().Session.Time).ToString(@"m\:ss\.fff"));
 	}
 }
 
@@ -298,7 +301,7 @@ public class TotalStrawberriesDisplay : Entity
 		strawberries.UpdateStrings();
 	}
 
-	public override void Render() => PixelFont.Keep(strawberries.text, 0);
+	public override void Render() => PixelFont.Row(strawberries.text);
 }
 
 public class StrawberriesCounter
@@ -342,7 +345,7 @@ public class MiniTextbox : Entity
 		text = Dialog.Clean(dialogId);
 	}
 
-	public override void Render() => PixelFont.Keep(text, 0);
+	public override void Render() => PixelFont.Row(text);
 }
 
 public static class Dialog

@@ -465,6 +465,9 @@ public class PixelFont
 		else Rows.Add(text);
 		lastX = x;
 	}
+
+	// A row of its own.
+	public static void Row(string text) => Keep(text, lastX = float.MaxValue);
 }
 
 public class PixelFontSize

@@ -140,10 +140,10 @@ namespace Celeste.Mod.Linja {
             Recording[index] |= (byte) ((Math.Abs(allowance.X) > 1f ? 0 : (int) allowance.X + 2) << 6);
             Recording[index] |= (byte) ((Math.Abs(allowance.Y) > 1f ? 0 : (int) allowance.Y + 2) << 4);
             if (Math.Abs(allowance.X) > 1f) {
-                Recording.Add((byte) (sbyte) allowance.X);
+                Recording.Add((byte) allowance.X);
             }
             if (Math.Abs(allowance.Y) > 1f) {
-                Recording.Add((byte) (sbyte) allowance.Y);
+                Recording.Add((byte) allowance.Y);
             }
             lastPosition = player.Position;
             lastSpeed = diff;
@@ -163,12 +163,12 @@ namespace Celeste.Mod.Linja {
                 }
                 if (state == 1 || state == 2) {
                     Vector2 diffInt = (hook.Position - player.Position - Hook.Offset);
-                    Recording.Add((byte) (sbyte) diffInt.X);
-                    Recording.Add((byte) (sbyte) diffInt.Y);
+                    Recording.Add((byte) diffInt.X);
+                    Recording.Add((byte) diffInt.Y);
                 }
                 if (state == 1) {
-                    Recording.Add((byte) (sbyte) (hook.Speed.X / 16));
-                    Recording.Add((byte) (sbyte) (hook.Speed.Y / 16));
+                    Recording.Add((byte) (hook.Speed.X / 16));
+                    Recording.Add((byte) (hook.Speed.Y / 16));
                 }
                 lastHookState = state;
             }

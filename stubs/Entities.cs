@@ -334,7 +334,7 @@ namespace Celeste
 	[CustomEntity("seeker")]
 	public class Seeker : Actor
 	{
-		public const int StIdle = 0, StStunned = 1, StRegenerate = 2;
+		public const int StStunned = 1, StRegenerate = 2;
 		public readonly StateMachine State = new();
 		public readonly Wiggler scaleWiggler = new();
 		public Vector2 Speed;

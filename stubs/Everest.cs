@@ -19,7 +19,7 @@ namespace Celeste.Mod
 		public string Name;
 	}
 
-	public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+	public enum LogLevel { Verbose }
 
 	public static class Logger
 	{

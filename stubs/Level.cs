@@ -128,7 +128,7 @@ public class Session
 	public LevelData LevelData => MapData.Levels.First(l => l.Name == Level);
 }
 
-public enum AreaMode { Normal, BSide, CSide }
+public enum AreaMode { Normal }
 
 public struct AreaKey
 {
@@ -232,7 +232,7 @@ public struct Assists
 
 public class AreaStats
 {
-	public AreaModeStats[] Modes = [new(), new(), new()];
+	public AreaModeStats[] Modes = [new()];
 
 	public AreaStats Clone() => new() { Modes = Modes.Select(m => new AreaModeStats { Strawberries = [.. m.Strawberries], TotalStrawberries = m.TotalStrawberries }).ToArray() };
 }
@@ -251,7 +251,7 @@ public static class Stats
 	public static void Increment(Stat stat, int increment = 1) => Values[stat] = Values.GetValueOrDefault(stat) + increment;
 }
 
-public enum SpeedrunType { Off, Chapter, File }
+public enum SpeedrunType { Off, Chapter }
 
 public class Settings
 {
@@ -385,8 +385,8 @@ public static class Input
 	public static void Rumble(RumbleStrength strength, RumbleLength length) { }
 }
 
-public enum RumbleStrength { Light, Medium, Strong }
-public enum RumbleLength { Short, Medium, Long }
+public enum RumbleStrength { Medium, Strong }
+public enum RumbleLength { Medium }
 
 public static class Tags
 {

@@ -440,7 +440,7 @@ public struct SimpleCurve(Vector2 begin, Vector2 end, Vector2 control)
 
 public class ParticleType
 {
-	public enum ColorModes { Static, Choose }
+	public enum ColorModes { Choose }
 	public Color Color, Color2;
 	public ColorModes ColorMode;
 

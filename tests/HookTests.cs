@@ -88,6 +88,7 @@ public class HookTests : Run
 		Frames(12, "grab");
 		Assert.InRange((Player.Position + Hook.Offset - Hook.Position).Length(), Hook.Length - 1, Hook.Length + 1);
 		Assert.True(Player.Speed.X > 0 && !Player.onGround);
+		Assert.Equal((Hook.StHooked, Player.Speed.Y < 0 ? "jumpFast" : "fallFast"), (Player.StateMachine.State, Player.Sprite.CurrentAnimationID));
 
 		// holding up pulls in until the rope is under 8 px
 		Frames(30, "grab");

@@ -61,13 +61,9 @@ namespace Celeste
 	}
 
 	[Tracked]
-	public class JumpThru(EntityData data, Vector2 offset) : Platform(data.Position + offset)
+	public class JumpThru : Platform
 	{
-		public override void Added(Scene scene)
-		{
-			base.Added(scene);
-			Collider = new Hitbox(data.Width, 5);
-		}
+		public JumpThru(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, 5);
 	}
 
 	// The room's tiles; a map's `tile` line gives a tile type its surface sound index, others have 0.
@@ -256,13 +252,10 @@ namespace Celeste
 		}
 	}
 
-	public class Box(EntityData data, Vector2 offset) : Entity(data.Position + offset)
+	// An entity whose box is the map line's width and height.
+	public class Box : Entity
 	{
-		public override void Added(Scene scene)
-		{
-			base.Added(scene);
-			Collider ??= new Hitbox(data.Width, data.Height);
-		}
+		public Box(EntityData data, Vector2 offset) : base(data.Position + offset) => Collider = new Hitbox(data.Width, data.Height);
 	}
 
 	[CustomEntity("water")]

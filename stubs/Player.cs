@@ -42,8 +42,7 @@ public class Actor(Vector2 position) : Entity(position)
 		Vector2 step = axis * Math.Sign(pixels);
 		for (int i = Math.Abs(pixels); i > 0; i--)
 		{
-			Platform hit = (Platform) CollideFirst<Solid>(Position + step) ??
-				(step.Y > 0 ? Scene.Tracker.GetEntities<JumpThru>().Cast<JumpThru>().FirstOrDefault(j => !CollideCheck(j) && CollideCheck(j, Position + step)) : null);
+			Platform hit = (Platform) CollideFirst<Solid>(Position + step) ?? (step.Y > 0 ? JumpThruBelow(Position + step) : null);
 			if (hit != null)
 			{
 				counter = 0;
@@ -54,6 +53,10 @@ public class Actor(Vector2 position) : Entity(position)
 		}
 		return false;
 	}
+
+	// A jump-through met at `at` from above.
+	public JumpThru JumpThruBelow(Vector2 at) =>
+		Scene.Tracker.GetEntities<JumpThru>().Cast<JumpThru>().FirstOrDefault(j => !CollideCheck(j) && CollideCheck(j, at));
 
 	public void NaiveMove(Vector2 amount)
 	{
@@ -116,8 +119,7 @@ public class Player : Actor
 		jumpGraceTimer -= dt;
 		gliderBoostTimer -= dt;
 		wallSlideTimer -= dt;
-		onGround = Speed.Y >= 0 && (CollideCheck<Solid>(Position + Vector2.UnitY) ||
-			Scene.Tracker.GetEntities<JumpThru>().Any(j => !CollideCheck(j) && CollideCheck(j, Position + Vector2.UnitY)));
+		onGround = Speed.Y >= 0 && (CollideCheck<Solid>(Position + Vector2.UnitY) || JumpThruBelow(Position + Vector2.UnitY) != null);
 		if (onGround)
 		{
 			jumpGraceTimer = 0.1f;

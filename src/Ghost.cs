@@ -313,6 +313,12 @@ namespace Celeste.Mod.Linja {
             Draw.SpriteBatch.End();
         }
 
+        public override void Removed(Scene scene) {
+            base.Removed(scene);
+            target?.Dispose();
+            target = null;
+        }
+
         public override void Render() {
             // The 128 px offset puts the image's centre back on Position.
             Draw.SpriteBatch.Draw(target, Position - new Vector2(128f, 128f), Color.White * GetAlpha());

@@ -302,8 +302,8 @@ public partial class Hook : Actor {
 				if(slow && player.onGround && !swimming) {
 					// Slow on the ground, the player slides horizontally to the point where the
 					// rope is exactly Length long; this takes the square root of Length squared
-					// minus rope.Y squared, which must not be negative.
-					float reach = (float)Math.Sqrt(hook.Length * hook.Length - rope.Y * rope.Y);
+					// minus rope.Y squared, or 0, straight under the hook, when rope.Y is longer.
+					float reach = (float)Math.Sqrt(Math.Max(hook.Length * hook.Length - rope.Y * rope.Y, 0));
 					player.Speed = new Vector2((reach * Math.Sign(rope.X) - rope.X) / Engine.DeltaTime, 0);
 				} else {
 					float tangential = Vector2.Dot(player.Speed, Calc.SafeNormalize(Calc.Perpendicular(rope)));
@@ -323,7 +323,7 @@ public partial class Hook : Actor {
 			// Only a player who had no horizontal speed and is pushing into a wall clings to it
 			// and slides; while dashing, one pixel per frame of push is kept.
 			if(speedBefore.X == 0 && player.CollideCheck<Solid>(player.Position + Vector2.UnitX * Math.Sign(player.Speed.X))) {
-				player.wallSlideDir = (int)player.Facing + Math.Sign(player.Speed.X);
+				player.wallSlideDir = Math.Sign(player.Speed.X);
 				player.Speed.X = dashing ? Math.Sign(player.Speed.X) / Engine.DeltaTime : 0;
 				player.Speed.Y = Calc.Approach(player.Speed.Y, 0, 60 * Engine.DeltaTime);
 			}

@@ -402,11 +402,22 @@ public class SpriteBatchStandIn
 	public void Draw(VirtualRenderTarget target, Vector2 position, Color color) { }
 }
 
-public class VirtualRenderTarget { }
+public class VirtualRenderTarget
+{
+	public void Dispose() => VirtualContent.Targets.Remove(this);
+}
 
+// Keeps the render targets made and not yet disposed, as the game's content list does.
 public static class VirtualContent
 {
-	public static VirtualRenderTarget CreateRenderTarget(string name, int width, int height) => new();
+	public static readonly List<VirtualRenderTarget> Targets = [];
+
+	public static VirtualRenderTarget CreateRenderTarget(string name, int width, int height)
+	{
+		VirtualRenderTarget target = new();
+		Targets.Add(target);
+		return target;
+	}
 }
 
 public class MTexture

@@ -2,6 +2,7 @@ using System.Reflection;
 using Celeste;
 using Celeste.Mod.Linja;
 using Microsoft.Xna.Framework;
+using Monocle;
 using Xunit;
 
 public class GhostTests : Run
@@ -51,6 +52,11 @@ public class GhostTests : Run
 		}
 		Assert.Equal(0, Field<int>(ghost, "hookState"));
 		Assert.True(ghost.Visible);
+
+		// the next retry removes this ghost and disposes of its image
+		VirtualRenderTarget target = Field<VirtualRenderTarget>(ghost, "target");
+		Line("retry");
+		Assert.DoesNotContain(target, VirtualContent.Targets);
 	}
 
 	[Fact]

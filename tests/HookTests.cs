@@ -123,6 +123,13 @@ public class HookTests : Run
 		Frames(8, "grab");
 		Frames(1, "grab", "jump");
 		Assert.Equal((Hook.StHooked, 130f), (Player.StateMachine.State, Player.Speed.X));
+
+		// a slow grounded player whose rope is overstretched straight down steps under the hook
+		ShootFrom(40, 12);
+		Player.Position = new Vector2(Hook.X + 2, 104);
+		Hook.Length = Player.Y + Hook.Offset.Y - Hook.Y - 1;
+		Frames(1, "grab");
+		Assert.Equal((Hook.StHooked, new Vector2(Hook.X, 104)), (Player.StateMachine.State, Player.Position));
 	}
 
 	[Fact]

@@ -548,7 +548,7 @@ public partial class Hook : Actor {
 			return;
 		}
 
-		float tmp = player.Speed.Y;
+		float speedY = player.Speed.Y;
 		player.Speed.Y = 0;
 		orig(cloud);
 		// A cloud launch sets Speed.Y to -200; this is detected after zeroing the player's speed,
@@ -556,7 +556,7 @@ public partial class Hook : Actor {
 		if(player.Speed.Y == -200)
 			player.StateMachine.State = Player.StNormal;
 		else
-			player.Speed.Y = tmp;
+			player.Speed.Y = speedY;
 	}
 
 
@@ -604,9 +604,9 @@ public partial class Hook : Actor {
 	public void FloorBoosterInteraction() {
 		foreach(FloorBooster fb in this.CollideAll<FloorBooster>().Cast<FloorBooster>()) {
 			if(!fb.IceMode && this.Direction.Y == (fb.Ceiling ? -1 : 1)) {
-				float Speed = 60 * (int)fb.Facing;
-				this.MoveH(Speed * Engine.DeltaTime);
-				this.Player.LiftSpeed = new Vector2(Speed, 0);
+				float speed = 60 * (int)fb.Facing;
+				this.MoveH(speed * Engine.DeltaTime);
+				this.Player.LiftSpeed = new Vector2(speed, 0);
 			}
 		}
 	}
@@ -856,13 +856,13 @@ public partial class Hook : Actor {
 		}
 		// without a direction, the hook points away from the player.
 		Vector2 next = position + direction;
-		bool KnowsWhatShouldBeDone = direction != Vector2.Zero;
+		bool hasDirection = direction != Vector2.Zero;
 		// Without a stick direction the hook points by sign from the player to the hook, e.g.
 		// (1,-1) for up-right.
-		direction = KnowsWhatShouldBeDone ? direction : new Vector2(Math.Sign(position.X-end.X), Math.Sign(position.Y-end.Y));
-		Vector2 ortho = KnowsWhatShouldBeDone ?
+		direction = hasDirection ? direction : new Vector2(Math.Sign(position.X-end.X), Math.Sign(position.Y-end.Y));
+		Vector2 ortho = hasDirection ?
 			new(direction.Y - direction.X, direction.X - direction.Y) : new(-direction.X, 0);
-		Vector2 more_ortho = KnowsWhatShouldBeDone ?
+		Vector2 more_ortho = hasDirection ?
 			new(-direction.Y - direction.X, -direction.X - direction.Y) : Vector2.UnitY;
 		Draw.Point(next, color ?? hookDark);
 		Draw.Point(next + direction, color ?? hookLight);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 using Microsoft.Xna.Framework;
 
@@ -602,7 +601,7 @@ public partial class Hook : Actor {
 
 
 	public void FloorBoosterInteraction() {
-		foreach(FloorBooster fb in this.CollideAll<FloorBooster>().Cast<FloorBooster>()) {
+		foreach(FloorBooster fb in this.CollideAll<FloorBooster>()) {
 			if(!fb.IceMode && this.Direction.Y == (fb.Ceiling ? -1 : 1)) {
 				float speed = 60 * (int)fb.Facing;
 				this.MoveH(speed * Engine.DeltaTime);
@@ -612,7 +611,7 @@ public partial class Hook : Actor {
 	}
 
 	public bool FloorIceCheck() {
-		foreach(FloorBooster fb in this.CollideAll<FloorBooster>().Cast<FloorBooster>()) {
+		foreach(FloorBooster fb in this.CollideAll<FloorBooster>()) {
 			if(fb.IceMode) {
 				return false;
 			}
@@ -704,7 +703,7 @@ public partial class Hook : Actor {
 			}
 
 			// wall boosters carry the hook upwards.
-			foreach(WallBooster wb in this.CollideAll<WallBooster>().Cast<WallBooster>()) {
+			foreach(WallBooster wb in this.CollideAll<WallBooster>()) {
 				if(!wb.IceMode && this.Direction.X == (int)wb.Facing) {
 					this.MoveV(-60 * Engine.DeltaTime);
 					this.Player.LiftSpeed = new Vector2(0, -60);
@@ -731,7 +730,7 @@ public partial class Hook : Actor {
 			if(this.ExactPosition == this.End)
 				this.State = StDefault;
 		}
-		foreach(HookCollider collider in level.Tracker.GetComponents<HookCollider>().Cast<HookCollider>()) {
+		foreach(HookCollider collider in level.Tracker.GetComponents<HookCollider>()) {
 			if(collider.Check(this))
 				collider.OnCollide(this);
 		}
@@ -777,7 +776,7 @@ public partial class Hook : Actor {
 			return;
 		}
 		if(data.Hit is DashSwitch dashSwitch && dashSwitch.pressDirection == data.Direction) {
-			((Platform)dashSwitch).OnDashCollide(null, data.Direction);
+			dashSwitch.OnDashCollide(null, data.Direction);
 			return;
 		}
 		
@@ -798,7 +797,7 @@ public partial class Hook : Actor {
 		// The `Platform` will be attached to the grapple, which attracts the player in the next `Hook.Update`.
 		// Otherwise the grapple returns back.
 		bool grapOK = ((long)Main.Session.NonGrapSurfaces & 1L << surface) == 0;
-		foreach(ClimbBlocker cb in this.CollideAllByComponent<ClimbBlocker>().Cast<ClimbBlocker>()) {
+		foreach(ClimbBlocker cb in this.CollideAllByComponent<ClimbBlocker>()) {
 			if(cb.Blocking) grapOK = false;
 		}
 		if(Everest.Loader.DependencyLoaded(new EverestModuleMetadata() { Name = "VortexHelper" }))

@@ -447,7 +447,6 @@ namespace Celeste.Mod.Linja
 			Level level = Engine.Scene as Level;
 
 			Main.SaveData.PBs.Remove(getKey(level));
-			Timer timer = level.Tracker.GetEntity<Timer>();
 
 			AreaKey area = level.Session.Area;
 			AreaModeStats modeStats = SaveData.Instance.Areas_Safe[area.ID].Modes[(int) area.Mode];

@@ -173,10 +173,10 @@ namespace Celeste.Mod.Linja {
                 lastHookState = state;
             }
 
-            // Low four bits hold the dash count, 1 when the player has no dashes, or 6 in state
-            // 19. The high bits hold the hair count, so 2 dashes and 5 hair give 0x52.
+            // Low four bits hold the dash count, 1 when the player has no dashes, or 6 while
+            // flying with a feather. The high bits hold the hair count, so 2 dashes and 5 hair give 0x52.
             int hair = player.MaxDashes == 0 ? 1 : player.Dashes;
-            if (player.StateMachine.State == 19) {
+            if (player.StateMachine.State == Player.StStarFly) {
                 hair = 6;
             }
             hair += player.Sprite.HairCount << 4;

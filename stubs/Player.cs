@@ -69,7 +69,7 @@ public class Actor(Vector2 position) : Entity(position)
 [Tracked]
 public class Player : Actor
 {
-	public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StLaunch = 7, StPickup = 8, StDreamDash = 9, StAttract = 22;
+	public const int StNormal = 0, StClimb = 1, StDash = 2, StSwim = 3, StLaunch = 7, StPickup = 8, StDreamDash = 9, StStarFly = 19, StAttract = 22;
 	public enum IntroTypes { Respawn }
 
 	public static readonly Color NormalHairColor = new(172, 50, 50), UsedHairColor = new(68, 183, 255), TwoDashesHairColor = new(255, 109, 239);

@@ -12,7 +12,7 @@ namespace Celeste.Mod.Linja
 		public char tiletype;
 		public int sandWidth, sandHeight;
 
-		public static Dictionary<Player, SandRefill> map = new Dictionary<Player, SandRefill>();
+		public static Dictionary<Player, SandRefill> pendingRefills = new Dictionary<Player, SandRefill>();
 
 		public SandRefill(EntityData data, Vector2 offset) : base(data, offset)
 		{
@@ -43,7 +43,7 @@ namespace Celeste.Mod.Linja
 				// meaning the player is short of dashes or stamina is under 20.
 				if (player.Dashes < player.MaxDashes || player.Stamina < 20)
 				{
-					map[player] = refill as SandRefill;
+					pendingRefills[player] = refill as SandRefill;
 				}
 			}
 			orig(refill, player);
@@ -55,17 +55,17 @@ namespace Celeste.Mod.Linja
 			// position as the dash begins.
 			orig(player);
 			
-			if (map == null) {
-				map = new Dictionary<Player, SandRefill>();
+			if (pendingRefills == null) {
+				pendingRefills = new Dictionary<Player, SandRefill>();
 			}
-			if (map.ContainsKey(player)) {
-				SandRefill refill = map[player];
+			if (pendingRefills.ContainsKey(player)) {
+				SandRefill refill = pendingRefills[player];
 
 				//spawn a falling block
 				FallingBlock block = new FallingBlock(player.Position, refill.tiletype, refill.sandWidth, refill.sandHeight, false, false, true);
 				player.Scene.Add(block);
 				// Removing the entry makes each pickup drop one block, on the next dash only.
-				map.Remove(player);
+				pendingRefills.Remove(player);
 			}
 		}
 	}

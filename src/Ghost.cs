@@ -162,9 +162,9 @@ namespace Celeste.Mod.Linja {
                     Recording.Add((byte) Array.IndexOf(directions, hook.Direction));
                 }
                 if (state == 1 || state == 2) {
-                    Vector2 diffInt = (hook.Position - player.Position - Hook.Offset);
-                    Recording.Add((byte) diffInt.X);
-                    Recording.Add((byte) diffInt.Y);
+                    Vector2 hookOffset = (hook.Position - player.Position - Hook.Offset);
+                    Recording.Add((byte) hookOffset.X);
+                    Recording.Add((byte) hookOffset.Y);
                 }
                 if (state == 1) {
                     Recording.Add((byte) (hook.Speed.X / 16));
